@@ -1,0 +1,36 @@
+using System;
+using System.Windows.Data;
+using Talrotro.OfficeTools.Audit.Model;
+
+namespace Talrotro.OfficeTools.Audit.Converters
+{
+    [ValueConversion(typeof(AuditMode), typeof(bool))]
+    public class AuditModeToBooleanConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            // True when the parameter text equals the mode's name exactly, e.g. "Precedents"; a
+            // null parameter or a value that is not an AuditMode throws.
+            var auditMode = (AuditMode)value;
+            return auditMode.ToString() == parameter.ToString() ? true : false;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            // Returns the mode named by the parameter; names not listed give Unknown. A value that
+            // is not a bool throws on this cast.
+            var isChecked = (bool)value;
+            switch (parameter.ToString())
+            {
+                case "DependentsTree":
+                    return AuditMode.DependentsTree;
+                case "Precedents":
+                    return AuditMode.Precedents;
+                case "CellGraph":
+                    return AuditMode.CellGraph;
+                default:
+                    return AuditMode.Unknown;
+            }
+        }
+    }
+}
