@@ -9,15 +9,11 @@ using Talrotro.OfficeTools.Infrastructure.Hosts.Contracts;
 using Talrotro.OfficeTools.Infrastructure.Office.Contracts;
 using Talrotro.OfficeTools.Infrastructure.Office.Types;
 using Talrotro.OfficeTools.Infrastructure.Preferences;
-using Talrotro.OfficeTools.Infrastructure.Preferences.Types;
 using Talrotro.OfficeTools.Infrastructure.Services;
 using Talrotro.OfficeTools.Infrastructure.Services.Contracts;
-using Talrotro.OfficeTools.Infrastructure.Utilities;
-using Talrotro.OfficeTools.Infrastructure.Win32.Contracts;
-using Talrotro.OfficeTools.WPF.Controls.Utils;
 using Talrotro.Util;
 using Talrotro.Util.ServiceAdapters;
-using QuickGraph;
+using QuikGraph;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -90,8 +86,8 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
                 return;
             });
 
-            _changeGraphLayoutCommand = new RelayCommand(OnChangeGraphLayout, CanChangeGraphLayout);
-            _redrawGraphCommand = new RelayCommand(OnRedrawGraph, CanRedrawGraph);
+            _changeGraphLayoutCommand = new DelegateCommand(OnChangeGraphLayout, CanChangeGraphLayout);
+            _redrawGraphCommand = new DelegateCommand(OnRedrawGraph, CanRedrawGraph);
 
             InitializeModel();
         }
@@ -122,8 +118,8 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
                 SelectAddress(_excelComponent.ExcelAddress);
             });
 
-            _changeGraphLayoutCommand = new RelayCommand(OnChangeGraphLayout, CanChangeGraphLayout);
-            _redrawGraphCommand = new RelayCommand(OnRedrawGraph, CanRedrawGraph);
+            _changeGraphLayoutCommand = new DelegateCommand(OnChangeGraphLayout, CanChangeGraphLayout);
+            _redrawGraphCommand = new DelegateCommand(OnRedrawGraph, CanRedrawGraph);
 
             InitializeModel();
         }
@@ -756,7 +752,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
             return _history.Count > 0;
         }
 
-        private readonly RelayCommand _changeGraphLayoutCommand;
+        private readonly DelegateCommand _changeGraphLayoutCommand;
 
         public ICommand ChangeGraphLayoutCommand
         {
@@ -790,7 +786,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
             return AuditMode == AuditMode.CellGraph && CurrentCellViewModel.TheCellGraph != null;
         }
 
-        private readonly RelayCommand _redrawGraphCommand;
+        private readonly DelegateCommand _redrawGraphCommand;
 
         public ICommand RedrawGraphCommand
         {

@@ -14,14 +14,12 @@ using System.Windows.Threading;
 using SC=Talrotro.Util.ServiceAdapters;
 using Talrotro.OfficeTools.Infrastructure;
 using Talrotro.OfficeTools.Infrastructure.Common.Extensions;
-using Talrotro.OfficeTools.Infrastructure.OOP;
 using Talrotro.OfficeTools.Infrastructure.Common;
 using Talrotro.OfficeTools.Infrastructure.Common.Contracts;
 using Talrotro.OfficeTools.Infrastructure.Common.Types;
 using Talrotro.OfficeTools.Infrastructure.Preferences;
 using Talrotro.OfficeTools.Infrastructure.Services;
 using Talrotro.OfficeTools.Infrastructure.Services.Contracts;
-using Talrotro.OfficeTools.Infrastructure.Services.Types;
 using Talrotro.OfficeTools.Infrastructure.UI.Contracts;
 using Talrotro.OfficeTools.Audit.ViewModels;
 using Talrotro.Util;
@@ -29,13 +27,12 @@ using Talrotro.Util.Threading;
 using Talrotro.OfficeTools.Audit.Model;
 using Talrotro.OfficeTools.Audit.Util;
 using NLog;
-using Talrotro.OfficeTools.Infrastructure.Office.ExcelComponent;
 using Talrotro.OfficeTools.HotKeyManager.Model;
 using ApiV3DataAdaptor;
-using ApiV3DataAdaptor.Adaptor.DataAdaptor;
-using ApiV3DataAdaptor.Aps;
 using ApiV3DataAdaptor.Metering;
 using WPFExtensions.Controls;
+using Formula = Talrotro.OfficeTools.Audit.ViewModels.Formula;
+using FormulaToken = Talrotro.OfficeTools.Audit.ViewModels.FormulaToken;
 
 namespace Talrotro.OfficeTools.Audit.Views
 {

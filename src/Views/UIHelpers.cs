@@ -8,7 +8,7 @@ namespace Talrotro.OfficeTools.Audit.Views
         /// Depth-first search that returns the first descendant of the requested type, or null when
         /// none exists.
         /// </summary>
-        public static childItem FindVisualChild<childItem>(DependencyObject obj) where childItem : DependencyObject
+        public static childItem FindVisualChild<childItem>(this DependencyObject obj) where childItem : DependencyObject
         {
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); i++)
             {

@@ -1,5 +1,5 @@
-using QuickGraph;
-using QuickGraph.Algorithms;
+using QuikGraph;
+using QuikGraph.Algorithms;
 using System.Collections.Generic;
 using System.Windows;
 
