@@ -25,6 +25,7 @@ namespace Talrotro.OfficeTools.Audit.Tests
         [InlineData("A1048577")]
         [InlineData("Total")]
         [InlineData("1A")]
+        [InlineData("A99999999999")]
         public void IsExcelCell_refuses_what_is_no_cell(string text)
         {
             Assert.False(Utils.IsExcelCell(text));

@@ -41,7 +41,7 @@ namespace Talrotro.OfficeTools.Audit.Graph
             var cv = new CellVertex();
             try
             {
-                cv.Content = cvm.Content ?? string.Empty;
+                cv.Content = cvm.ComputedValue ?? string.Empty;
                 cv.Formula = cvm.Formula ?? Na;
                 cv.Name = cvm.Name ?? Na;
             }

@@ -46,8 +46,7 @@ namespace Talrotro.OfficeTools.Audit.Model
         {
             get 
             {
-                // Loaded on first read and cached; they are not reset when SetCell changes the
-                // cell.
+                // Loaded on first read and cached until SetCell changes the cell.
                 return _dependents ?? (_dependents = _currentCell.Dependents);
             }
         }
@@ -73,6 +72,8 @@ namespace Talrotro.OfficeTools.Audit.Model
                 // The cell is assigned before handlers run, so a handler that throws still leaves
                 // the new cell in place but makes this return false.
                 _currentCell = cell;
+                _dependents = null;
+                _precedents = null;
                 InvokeCellChanged(_currentCell);
                 return true;
             }
@@ -95,6 +96,7 @@ namespace Talrotro.OfficeTools.Audit.Model
             try
             {
                 this.ExcelComponent.SetActiveCell(cellAddress);
+                InvokeExcelCellChanged(new Cell(this.ExcelComponent, cellAddress));
                 return true;
             }
             catch (Exception)

@@ -137,7 +137,7 @@ namespace Talrotro.OfficeTools.Audit.Model
             // Any exception ends the loop quietly and the cells gathered so far are returned.
             try
             {
-                var addrs = _excelComponent.GetCellPrecedents(null);
+                var addrs = _excelComponent.GetCellPrecedents(_address);
 
                 foreach (var address in addrs)
                 {
@@ -160,7 +160,7 @@ namespace Talrotro.OfficeTools.Audit.Model
                 // CurrentDispatcher creates if the thread has none.
                 Dispatcher.CurrentDispatcher.Invoke(() =>
                  {
-                     var addrs = _excelComponent.GetCellDependentsEx(null);
+                     var addrs = _excelComponent.GetCellDependentsEx(_address);
                      foreach (var address in addrs)
                      {
                          cells.Add(new Cell(_excelComponent, address));

@@ -247,8 +247,6 @@ namespace Talrotro.OfficeTools.Audit.Model
 
                 var row = new StringBuilder();
 
-                // A run of digits too long for int makes int.Parse throw instead of returning
-                // false.
                 while ((startindex < s.Length) && (char.IsDigit(s[startindex])))
                 {
                     row.Append(s[startindex]);
@@ -259,10 +257,9 @@ namespace Talrotro.OfficeTools.Audit.Model
                 if (row.Length == 0)
                     return false;
 
-                // Max row check
-                var tmprowint = int.Parse(row.ToString());
+                // Max row check; a run of digits too long for int is rejected too.
                 // 1048576 is the last row; "A1048577" is rejected.
-                if (tmprowint > 1048576)
+                if (!int.TryParse(row.ToString(), out var tmprowint) || tmprowint > 1048576)
                     return false;
 
                 // We have successfully extracted column and row text: column, row

@@ -53,6 +53,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
             IsInProcess = !smartClient;
             _isSmartClient = smartClient;
             _scHost = scHost;
+            AuditMode = auditMode;
 
             if (ctx != null)
             {
@@ -88,6 +89,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
 
             _changeGraphLayoutCommand = new DelegateCommand(OnChangeGraphLayout, CanChangeGraphLayout);
             _redrawGraphCommand = new DelegateCommand(OnRedrawGraph, CanRedrawGraph);
+            _clearHistoryCommand = new DelegateCommand(OnClearHistory, CanClearHistory);
 
             InitializeModel();
         }
@@ -97,7 +99,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
         {
             var context = container.Resolve<IApplicationContext>();
             IsInProcess = context.IsInProcess;
-            _auditMode = auditMode;
+            AuditMode = auditMode;
             _selectedAuditMode = auditMode;
 
             _excelComponent = container.Resolve<IExcelComponent>();
@@ -120,6 +122,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
 
             _changeGraphLayoutCommand = new DelegateCommand(OnChangeGraphLayout, CanChangeGraphLayout);
             _redrawGraphCommand = new DelegateCommand(OnRedrawGraph, CanRedrawGraph);
+            _clearHistoryCommand = new DelegateCommand(OnClearHistory, CanClearHistory);
 
             InitializeModel();
         }
@@ -737,9 +740,11 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
             _history.Remove(cvm);
         }
 
+        private readonly DelegateCommand _clearHistoryCommand;
+
         public ICommand ClearHistoryCommand
         {
-            get { return null; }
+            get { return _clearHistoryCommand; }
         }
 
         private void OnClearHistory(object parm)

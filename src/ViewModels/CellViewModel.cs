@@ -318,9 +318,8 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
 				{
 					foreach (var addr in _excel.GetCellDependentsEx(_addr))
 					{
-						// Adds one entry for each dependent address, but every entry is built from
-						// this cell rather than from the address.
-						dependentsTree.Add(new DependentCellViewModel(this, null));
+						// Adds one entry for each dependent address.
+						dependentsTree.Add(new DependentCellViewModel(new CellViewModel(_excel, addr, _startAddr), null));
 					}
 				});
 			}
@@ -347,8 +346,24 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
 			return cg;
 		}
 
+		/// <summary>
+		/// Adds the cell's vertex, then each precedent's vertex with an edge from the precedent to
+		/// the cell, and goes on through the precedents of each vertex not in the graph before.
+		/// </summary>
 		CellGraph MakeCellGraph(CellGraph cg, CellViewModel rootCell)
 		{
+			var rootVertex = CellVertex.GetInstance(rootCell);
+			cg.AddVertex(rootVertex);
+			foreach (var precedent in rootCell.Precedents)
+			{
+				var vertex = CellVertex.GetInstance(precedent);
+				var isNew = cg.AddVertex(vertex);
+				cg.AddEdge(new CellEdge(GetUniqueId(), vertex, rootVertex));
+				if (isNew)
+				{
+					MakeCellGraph(cg, precedent);
+				}
+			}
 			return cg;
 		}
 

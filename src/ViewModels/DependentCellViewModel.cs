@@ -38,7 +38,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
             }
         }
 
-        public int DependentsCount => _cell != null ? 1 : 0;
+        public int DependentsCount => _cell != null ? _cell.DependentsCount : 0;
 
         /// <summary>
         /// One for a root node, plus one for each ancestor; a grandchild of the root gets 3.
