@@ -114,6 +114,14 @@ namespace Talrotro.OfficeTools.Infrastructure.Office.Types
             _eventService = eventService;
             _eventService.Subscribe("CellActivateEventOff", "ExcelComponent", parameter => _cellActivateEventsOff = true);
             _eventService.Subscribe("CellActivateEventOn", "ExcelComponent", parameter => _cellActivateEventsOff = false);
+
+            // The panel is showing: cell activation events are on again, and the active cell is
+            // announced so that the panel traces it in the mode it now shows.
+            _eventService.Subscribe("Show", "ExcelComponent", parameter =>
+            {
+                _cellActivateEventsOff = false;
+                SetActiveCell(null);
+            });
         }
 
         public ExcelAddress ExcelAddress
