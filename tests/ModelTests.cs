@@ -18,6 +18,13 @@ namespace Talrotro.OfficeTools.Audit.Tests
             Assert.Equal(new[] { "=", "B1*", "+", "1" }, tokens);
             Assert.Equal("B1", model.CurrentCell.Tokens.Single(t => t.PointsToCell).ActiveCell.CellAddress);
             Assert.Equal("5", model.CurrentCell.ComputedValue);
+
+            // C1 = B1+1, B1 = A1*2, A1 = C1: a circle of references opens and can be walked round.
+            var circular = TestWorkbook.Create();
+            circular.SetCell("A1", "=C1", "5");
+            Cell Next(Cell cell) => cell.Tokens.Single(t => t.PointsToCell).ActiveCell;
+            var c1 = new AuditModel(TestWorkbook.Excel(circular), "C1").CurrentCell;
+            Assert.Equal("C1", Next(Next(Next(c1))).CellAddress);
         }
 
         [Fact]

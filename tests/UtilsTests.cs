@@ -26,6 +26,7 @@ namespace Talrotro.OfficeTools.Audit.Tests
         [InlineData("Total")]
         [InlineData("1A")]
         [InlineData("A99999999999")]
+        [InlineData("DAYS360")]
         public void IsExcelCell_refuses_what_is_no_cell(string text)
         {
             Assert.False(Utils.IsExcelCell(text));

@@ -17,9 +17,11 @@ namespace Talrotro.OfficeTools.Audit.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // Returns the mode named by the parameter; names not listed give Unknown. A value that
-            // is not a bool throws on this cast.
+            // Returns the mode named by the parameter; names not listed give Unknown. An unchecked
+            // button leaves the mode as it is. A value that is not a bool throws on this cast.
             var isChecked = (bool)value;
+            if (!isChecked)
+                return Binding.DoNothing;
             switch (parameter.ToString())
             {
                 case "DependentsTree":

@@ -30,10 +30,10 @@ namespace Talrotro.OfficeTools.Audit.Converters
             {
                 return false;
             }
-            // Value must be a boxed double; a boxed int throws here. double.Parse uses the
-            // thread's culture, not the culture argument, and throws on text that is not a number.
+            // Value must be a boxed double; a boxed int throws here. The number is read as XAML
+            // writes it, with a '.' whatever the culture, and text that is not a number throws.
             var d = (double)value;
-            var t = double.Parse(strings[1]);
+            var t = double.Parse(strings[1], System.Globalization.CultureInfo.InvariantCulture);
             switch (strings[0])
             {
                 case "lt":

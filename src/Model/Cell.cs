@@ -33,8 +33,8 @@ namespace Talrotro.OfficeTools.Audit.Model
             CellColumn = address.ColumnNum;
             CellRow = address.RowNum;
 
-            // Tokenising runs in every constructor, and each token that names a cell constructs
-            // another Cell, so building one cell walks its whole chain of referenced cells.
+            // Tokenising runs in every constructor; a token that names a cell builds that Cell
+            // only when its ActiveCell is read, so cells that refer to each other end.
             var formula = new Formula(this);
             Tokens = formula.Tokens;
 

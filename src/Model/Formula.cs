@@ -7,7 +7,7 @@ namespace Talrotro.OfficeTools.Audit.Model
     {
         /// <summary>
         /// The text is read once here; null or empty text gives an empty Tokens array, never null.
-        /// Each token naming a cell builds a further Cell.
+        /// Each token naming a cell builds a further Cell when its ActiveCell is first read.
         /// </summary>
         public Formula(Cell ownerCell)
         {

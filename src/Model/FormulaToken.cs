@@ -9,15 +9,13 @@ namespace Talrotro.OfficeTools.Audit.Model
     {
         /// <summary>
         /// PointsToCell needs the whole token to parse as a cell or range; only then is ActiveCell
-        /// built, on the parent's component. Otherwise ActiveCell stays null.
+        /// built, on the parent's component, when first read. Otherwise ActiveCell stays null.
         /// </summary>
         public FormulaToken(Cell parentCell, string tokenText)
         {
             ParentCell = parentCell;
             TokenText = tokenText;
             PointsToCell = Utils.IsExcelCell(tokenText);
-            if (PointsToCell)
-                ActiveCell = new Cell(parentCell.ExcelComponent, tokenText);
         }
 
         public Cell ParentCell { get; private set; }
@@ -26,7 +24,11 @@ namespace Talrotro.OfficeTools.Audit.Model
 
         public bool PointsToCell { get; private set; }
 
-        public Cell ActiveCell { get; private set; }
+        private Cell _activeCell;
+        public Cell ActiveCell
+        {
+            get { return PointsToCell ? _activeCell ?? (_activeCell = new Cell(ParentCell.ExcelComponent, TokenText)) : null; }
+        }
 
     }
 }

@@ -207,7 +207,7 @@ namespace Talrotro.OfficeTools.Audit.Model
                 // Get the column reference
                 var column = new StringBuilder();
 
-                // Any run of letters is taken as the column; only the row gets a range check.
+                // Any run of letters is taken as the column, and checked against XFD below.
                 while ((startindex < s.Length) && ((s[startindex] >= 'A') && (s[startindex] <= 'Z')))
                 {
                     column.Append(s[startindex]);
@@ -221,6 +221,11 @@ namespace Talrotro.OfficeTools.Audit.Model
                 // special case...only worksheet specified
                 if ((startindex == s.Length) && (hasquote) && (wksheetend > 0))
                     return true;
+
+                // Past XFD, the last column, it is no cell, so a function name such as DAYS360 is
+                // not read as one.
+                if (column.Length > 3 || (column.Length == 3 && string.CompareOrdinal(column.ToString(), "XFD") > 0))
+                    return false;
 
                 // ran out of string...no valid column
                 if (startindex >= s.Length)

@@ -54,6 +54,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
             _isSmartClient = smartClient;
             _scHost = scHost;
             AuditMode = auditMode;
+            _selectedAuditMode = auditMode;
 
             if (ctx != null)
             {
@@ -534,14 +535,13 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
             
             IList<string> tokens = null;
 
-            IsBusy = true;
-
-            // IsBusy has already been set to true at this point, so returning early without a sync
-            // context leaves the panel marked busy.
+            // Without a sync context nothing is traced, and the panel is not marked busy.
             if (SyncContext == null)
             {
                 return;
             } 
+
+            IsBusy = true;
 
             try
             {
@@ -857,7 +857,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
 
         /// <summary>
         /// This field is static, so the selected mode is shared by every instance, and each
-        /// construction through the container overwrites it.
+        /// construction overwrites it.
         /// </summary>
         private static AuditMode _selectedAuditMode = AuditMode.Precedents;
         public AuditMode SelectedAuditMode

@@ -350,7 +350,7 @@ namespace Talrotro.OfficeTools.Audit.Views
 				if (_viewModel.AuditMode == AuditMode.DependentsTree && e.Key == Key.Return) {
 					_eventService.PublishEvent("IgnoreCellChangeEventBegin", "ExcelComponent", "IgnoreCellChangeEventBegin");
 					var treeViewItem = e.OriginalSource as TreeViewItem;
-					if (treeViewItem == null) {
+					if (treeViewItem == null || !(treeViewItem.DataContext is DependentCellViewModel)) {
 						return;
 					}
 					var dependentCellViewModel = (DependentCellViewModel)treeViewItem.DataContext;
@@ -1108,8 +1108,9 @@ namespace Talrotro.OfficeTools.Audit.Views
 		#region FocusTracking	
 		private bool childFocused;
 		/// <summary>
-		/// childFocused is shared by both sweeps. Once it is true every further call returns at
-		/// once. Hyperlinks inside a TextBlock are only reached through the logical tree.
+		/// childFocused is shared by both sweeps and cleared when a search starts. Once it is true
+		/// every further call returns at once. Hyperlinks inside a TextBlock are only reached
+		/// through the logical tree.
 		/// </summary>
 		private bool VisualTreeFocusSweep(DependencyObject myVisual) {
 			if (childFocused) {
@@ -1153,6 +1154,7 @@ namespace Talrotro.OfficeTools.Audit.Views
 
 		private bool IsAnyVisualDependentFocused(DependencyObject myDependencyObject)
 		{
+			childFocused = false;
 			childFocused = VisualTreeFocusSweep(myDependencyObject);
 			return childFocused;
 		}
