@@ -19,7 +19,7 @@ namespace Talrotro.OfficeTools.Audit.Model
         /// </summary>
         private long _timeOfLastArrival = (DateTime.Now.Ticks / 10000);
 
-        private readonly LinkedList<QueueuItem> _queue = new LinkedList<QueueuItem>();
+        private readonly LinkedList<QueueItem> _queue = new LinkedList<QueueItem>();
 
         private readonly object _syncRoot = new object();
 
@@ -59,7 +59,7 @@ namespace Talrotro.OfficeTools.Audit.Model
                     }
                 }
 
-                _queue.AddLast(new QueueuItem(item, timeSeparation));
+                _queue.AddLast(new QueueItem(item, timeSeparation));
             }
         }
 
@@ -80,9 +80,9 @@ namespace Talrotro.OfficeTools.Audit.Model
             return result;
         }
 
-        private class QueueuItem
+        private class QueueItem
         {
-            public QueueuItem(T payload, long gap)
+            public QueueItem(T payload, long gap)
             {
                 this.Payload = payload;
                 this.TimeSeparation = gap;

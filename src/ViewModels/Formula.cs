@@ -282,10 +282,10 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
                 , "\u627e\u4e0d\u5230\u53c3\u7167\u4ee5\u53d6\u4ee3"
             };
 
-            var test = AuditViewModel.ExcelComponent.SetCellName(Address, value, AuditViewModel.ApplyNameToWorkbook);
-            if (test != null && test.ToString() != string.Empty)
+            var result = AuditViewModel.ExcelComponent.SetCellName(Address, value, AuditViewModel.ApplyNameToWorkbook);
+            if (result != null && result.ToString() != string.Empty)
             {
-                var s = test.ToString();
+                var s = result.ToString();
                 var logLine = $"SetCellName returns {s}";
                 InfrastructureLogger.SafeWrite(TraceLevel.Info, logLine);
 
@@ -295,7 +295,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
                 {
                     if (s.Contains(cannotFindTxt))
                     {
-                        test = string.Empty;
+                        result = string.Empty;
                         break;
                     }
                 }
@@ -304,17 +304,17 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
             // A numeric result is treated as a status code: a negative number means the name was
             // rejected, and zero or more means success. Any other non-empty text becomes the error
             // message.
-            var str = ((test != null) ? test.ToString().Trim() : null);
+            var errorString = ((result != null) ? result.ToString().Trim() : null);
             double num = 0.0;
-            if (double.TryParse(str, out num))
+            if (double.TryParse(errorString, out num))
             {
                 if (num < 0.0)
                 {
-                    str = "Invalid Name";
+                    errorString = "Invalid Name";
                 }
                 else
                 {
-                    str = null;
+                    errorString = null;
                 }
             }
 
@@ -335,7 +335,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
             {
                 try
                 {
-                    NameErrorString = str;
+                    NameErrorString = errorString;
                     // The field is set only when no error was reported, so a rejected name leaves
                     // the old name in place.
                     if (!IsInvalidName && _appliedName != value)

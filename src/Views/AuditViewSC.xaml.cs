@@ -404,7 +404,7 @@ namespace Talrotro.OfficeTools.Audit.Views
 		/// and the host is deactivated. Otherwise a workbook macro chosen by the current view is
 		/// run.
 		/// </summary>
-		private void ToggleSmartTrace(bool selectOriginalAdddress)
+		private void ToggleSmartTrace(bool selectOriginalAddress)
 		{
 			if (IsInprocVisible) {
 				if (_isSmartClient && _smartClientHostAdapter != null) {
@@ -415,7 +415,7 @@ namespace Talrotro.OfficeTools.Audit.Views
 							Keyboard.ClearFocus();
 							_smartClientHostAdapter.SetOfficeFocus();
 							_smartClientHostAdapter.Deactivate(true);
-							if (selectOriginalAdddress) {
+							if (selectOriginalAddress) {
 								_viewModel.ExcelComponent.SetActiveCell(_viewModel.StartCell.Address);
 							}
 							_eventService.PublishEvent("CellActivateEventOff", "ExcelComponent", "CellActivateEventOff");
@@ -425,7 +425,7 @@ namespace Talrotro.OfficeTools.Audit.Views
 						)
 					);
 				} else {
-					if (selectOriginalAdddress) {													
+					if (selectOriginalAddress) {													
 						Dispatcher.Invoke(() =>
 							{	
 								_eventService.PublishEvent("CellActivateEventOff", "ExcelComponent", "CellActivateEventOn");
@@ -1008,12 +1008,12 @@ namespace Talrotro.OfficeTools.Audit.Views
 				return; // click occurred on a empty formula
 			}
 			e.Handled = true;
-			string test = token.TokenModel.TokenText;
+			string tokenText = token.TokenModel.TokenText;
 			if (PreferencesManager.Instance.Preferences.SmartTracePreferences.AutoOpenWorkbooks) {
-				test = _viewModel.ExcelComponent.TestForWorkbookRangeAndOpen(token.TokenModel.TokenText);
+				tokenText = _viewModel.ExcelComponent.TestForWorkbookRangeAndOpen(token.TokenModel.TokenText);
 			}
 
-			var address = FormulaParser.GetAddress(test, token.Parent.XlAddress, _viewModel.ExcelComponent);
+			var address = FormulaParser.GetAddress(tokenText, token.Parent.XlAddress, _viewModel.ExcelComponent);
 			if (address != null) {
                 if (_isSmartClient) { UpdateDependentsAnnotations(address); }
 				viewModel.NavigateToCell(address);
