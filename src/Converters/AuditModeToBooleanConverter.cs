@@ -12,7 +12,7 @@ namespace Talrotro.OfficeTools.Audit.Converters
             // True when the parameter text equals the mode's name exactly, e.g. "Precedents"; a
             // null parameter or a value that is not an AuditMode throws.
             var auditMode = (AuditMode)value;
-            return auditMode.ToString() == parameter.ToString() ? true : false;
+            return auditMode.ToString() == parameter.ToString();
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

@@ -291,7 +291,6 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
 			List<CellViewModel> dependents = new List<CellViewModel>();
 			try
 			{
-				dependents = new List<CellViewModel>();
 				// Invoke on the current thread's dispatcher runs the lookup synchronously on that
 				// same thread.
 				Dispatcher.CurrentDispatcher.Invoke(() =>
@@ -313,7 +312,6 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
 			List<DependentCellViewModel> dependentsTree = new List<DependentCellViewModel>();
 			try
 			{
-				dependentsTree = new List<DependentCellViewModel>();
 				Dispatcher.CurrentDispatcher.Invoke(() =>
 				{
 					foreach (var addr in _excel.GetCellDependentsEx(_addr))

@@ -369,7 +369,7 @@ namespace Talrotro.OfficeTools.Audit.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    Talrotro.OfficeTools.Infrastructure.Common.Extensions.Extensions.Log(ex, MethodBase.GetCurrentMethod());
+                    ex.Log(MethodBase.GetCurrentMethod());
                 }
                 // Runs after the catch, so the busy flag is restored even when updating tokens
                 // throws.

@@ -168,10 +168,10 @@ namespace Talrotro.OfficeTools.Audit.Views
 
 		private void Initialize()
 		{
-			var zc = new ZoomControl();
+			new ZoomControl();
 
 			try {
-				var t = Type.GetType("System.Windows.Controls.DataGrid");
+				Type.GetType("System.Windows.Controls.DataGrid");
 			} catch (Exception e) {
 				e.Log(MethodBase.GetCurrentMethod());
 			}			
@@ -469,7 +469,7 @@ namespace Talrotro.OfficeTools.Audit.Views
 
 				verticalOffset = AdjustIntermediateScroll(verticalOffset);
 				
-				double offset = Math.Min(verticalOffset, (double) _intermediateScrollBar.Maximum);
+				double offset = Math.Min(verticalOffset, _intermediateScrollBar.Maximum);
 				intermediateScrollViewer.ScrollToVerticalOffset(offset);
 			}
 			_adjustingScroll = false;
@@ -1230,7 +1230,6 @@ namespace Talrotro.OfficeTools.Audit.Views
 			_eventService.PublishEvent("UnsetExcelNavigationMode", "ExcelComponent", "UnsetExcelNavigationMode");
 			
 			var tree = sender as TreeView;
-			var viewModel = DataContext;
 
 			if (tree != null)
 			{

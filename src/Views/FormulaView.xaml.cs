@@ -11,7 +11,7 @@ namespace Talrotro.OfficeTools.Audit.Views
 	public partial class FormulaView : UserControl
 	{
 		/// <summary>
-		/// The change callback only reads the new value and has no other effect.
+		/// The change callback does nothing.
 		/// </summary>
 		public static readonly DependencyProperty ShowValueProperty =
 			DependencyProperty.Register(
@@ -20,7 +20,6 @@ namespace Talrotro.OfficeTools.Audit.Views
 				typeof(FormulaView),
 				new PropertyMetadata((d, e) =>
 					{
-						var newValue = (bool)e.NewValue;
 					}));
 
 		/// <summary>
