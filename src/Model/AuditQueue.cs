@@ -15,9 +15,9 @@ namespace Talrotro.OfficeTools.Audit.Model
         }
 
         /// <summary>
-        /// Times are in milliseconds: ticks are 100 ns, so dividing by 10000 gives ms.
+        /// Times are in milliseconds: ticks are 100 ns, so dividing by TicksPerMillisecond gives ms.
         /// </summary>
-        private long _timeOfLastArrival = (DateTime.Now.Ticks / 10000);
+        private long _timeOfLastArrival = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
 
         private readonly LinkedList<QueueItem> _queue = new LinkedList<QueueItem>();
 
@@ -37,7 +37,7 @@ namespace Talrotro.OfficeTools.Audit.Model
         {
             lock (_syncRoot)
             {
-                var currentMillisecs = (DateTime.Now.Ticks / 10000);
+                var currentMillisecs = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
                 var timeSeparation = currentMillisecs - _timeOfLastArrival;
                 _timeOfLastArrival = currentMillisecs; 
 
